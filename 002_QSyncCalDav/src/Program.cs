@@ -5,7 +5,7 @@ using Licensing;
 
 namespace QSyncCalDav
 {
-    [LicenseProvider(typeof(KeyLicenseProvider))]
+    [LicenseProvider(typeof(EmbeddedLicenseProvider))]
     static class Program
     {
         public static Form1 TheMainForm;
