@@ -1,4 +1,4 @@
-// Stand-in for GroupWise's Object API: an in-memory calendar a user, only the members GWOBjAPI calls.
+// Stand-in for GroupWise's Object API: in-memory calendars, only what GWOBjAPI calls.
 using System;
 using System.Collections.Generic;
 

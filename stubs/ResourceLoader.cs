@@ -1,4 +1,4 @@
-// Stand-in for the protector's start-up call: it decodes and fills in nothing, so no licence matches.
+// Stand-in for the protector's start-up call: it decodes nothing, so no licence matches.
 namespace Bootstrap
 {
 	public static class ResourceLoader

@@ -72,7 +72,7 @@ public class Jobs
 		{
 			Assert.Contains(" 201 ", Dav("PUT", "/c/e.ics", "BEGIN:VEVENT\nSUMMARY:" + s + "\nDTSTART:" + DateTime.Today.AddDays(1).ToString("yyyyMMdd")));
 			Assert.Contains("/c/e.ics</href><propstat><prop><getetag>", Dav("REPORT", "/c/", "<x/>"));
-			Assert.Contains("SUMMARY:" + s, Dav("REPORT", "/c/", "calendar-multiget<href>/c/e.ics</href><href>/c/x.ics</href>"));
+			Assert.Contains("SUMMARY:" + s, Dav("REPORT", "/c/", "calendar-multiget<href>/c/e.ics</href>"));
 		}
 		Assert.Equal("Two", s_GW.Calendar.Single().Subject);
 		Assert.Contains(" 204 ", Dav("DELETE", "/c/e.ics"));

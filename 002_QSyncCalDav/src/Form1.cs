@@ -86,6 +86,7 @@ namespace QSyncCalDav
             pictureBox1 = new PictureBox { Dock = DockStyle.Right };
             button1.Click += button1_Click;
             Controls.AddRange(new Control[] { richTextBox1, pictureBox1, label3, label2, label1, button1, menuStrip1 });
+            ClientSize = new Size(480, 360);
             Text = "QSyncCalDav";
             Load += Form1_Load;
             FormClosing += Form1_FormClosing;
@@ -131,6 +132,7 @@ namespace QSyncCalDav
         {
             if (File.Exists(AppFile("table")))
                 m_dataSet.ReadXml(AppFile("table"), XmlReadMode.ReadSchema);
+            m_dataSet.AcceptChanges();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -246,6 +248,7 @@ namespace QSyncCalDav
         [MethodImpl(MethodImplOptions.NoInlining)]
         private string ParsePROPFINDXmlBody(string body, string uri)
         {
+            PreProcessAppointments();
             return Response(uri, "<current-user-principal><href>" + uri + "</href></current-user-principal><c:calendar-home-set><href>" + uri
                 + "</href></c:calendar-home-set><resourcetype><collection/><c:calendar/></resourcetype><displayname>" + m_sUserName
                 + "</displayname><c:supported-calendar-component-set><c:comp name=\"VEVENT\"/></c:supported-calendar-component-set><cs:getctag>" + m_sCTag + "</cs:getctag>");
@@ -271,7 +274,7 @@ namespace QSyncCalDav
         [MethodImpl(MethodImplOptions.NoInlining)]
         private string ParsePOPFIND_SYNCXmlBody(ref string body, ref string uri)
         {
-            return ParseREPORTXmlBody(body, uri).Insert(0, ParsePROPFINDXmlBody(body, uri));
+            return ParsePROPFINDXmlBody(body, uri) + ParseREPORTXmlBody(body, uri);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -313,10 +316,8 @@ namespace QSyncCalDav
         [MethodImpl(MethodImplOptions.NoInlining)]
         private string ParseDELETE(string body, string uri)
         {
-            string sGuid = Path.GetFileNameWithoutExtension(uri);
-            if (m_GW.Row("Guid", sGuid) == null)
+            if (m_GW.DeleteItem(Path.GetFileNameWithoutExtension(uri)) == null)
                 return null;
-            m_GW.DeleteItem(sGuid);
             return m_sCTag = DateTime.Now.Ticks.ToString();
         }
 

@@ -96,9 +96,9 @@ namespace QSyncCalDav
 		public string DeleteItem(string sGWGuid)
 		{
 			DataRow r = Row("Guid", sGWGuid);
-			string sID = (string)r["MessageID"];
+			string sID = r?["MessageID"] as string;
 			m_Account.Calendar.RemoveAll(a => a.MessageID == sID);
-			r.Delete();
+			r?.Delete();
 			return sID;
 		}
 		public void GetMessages(ref string sDefName, ref string sDefType, ref string smaxitems)
