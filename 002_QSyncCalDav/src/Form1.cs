@@ -305,9 +305,9 @@ namespace QSyncCalDav
         [MethodImpl(MethodImplOptions.NoInlining)]
         private string ParsePUTXmlBody(string body, string uri)
         {
-            string sGuid = Path.GetFileNameWithoutExtension(uri);
+            string sGuid = Path.GetFileNameWithoutExtension(uri), sVEvent = body.Substring(body.IndexOf("BEGIN:VEVENT"));
             ParseDELETE(body, uri);
-            DataRow r = m_GW.Table().Rows.Add(sGuid, body.Substring(body.IndexOf("BEGIN:VEVENT")));
+            DataRow r = m_GW.Table().Rows.Add(sGuid, sVEvent);
             m_GW.AddItem(sGuid);
             m_sCTag = DateTime.Now.Ticks.ToString();
             return (string)r["ETag"];
