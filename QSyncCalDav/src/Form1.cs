@@ -163,7 +163,7 @@ namespace QSyncCalDav
             if (!bSignedIn)
                 rsp.StatusCode = 401;
             else if (req1.HttpMethod == "PROPFIND")
-                sOut = req1.Headers["Depth"] == "0" ? ParsePROPFINDXmlBody(body, uri) : ParsePOPFIND_SYNCXmlBody(ref body, ref uri);
+                sOut = req1.Headers["Depth"] == "0" ? ParsePROPFINDXmlBody(body, uri) : ParsePROPFIND_SYNCXmlBody(ref body, ref uri);
             else if (req1.HttpMethod == "REPORT")
                 sOut = body.Contains("calendar-multiget") ? ParseREPORTItemsRequest(ref body, ref uri) : ParseREPORTXmlBody(body, uri);
             else if (req1.HttpMethod == "PUT")
@@ -272,7 +272,7 @@ namespace QSyncCalDav
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private string ParsePOPFIND_SYNCXmlBody(ref string body, ref string uri)
+        private string ParsePROPFIND_SYNCXmlBody(ref string body, ref string uri)
         {
             return ParsePROPFINDXmlBody(body, uri) + ParseREPORTXmlBody(body, uri);
         }
