@@ -192,8 +192,9 @@ namespace QSyncCalDav
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LogIt(string message)
         {
-            byte[] b = Encoding.UTF8.GetBytes(DateTime.Now.ToString("s") + " " + message + "\n");
-            AddRichText(Encoding.UTF8.GetString(b));
+            string sLine = DateTime.Now.ToString("s") + " " + message + "\n";
+            byte[] b = Encoding.UTF8.GetBytes(sLine);
+            AddRichText(sLine);
             m_sLog?.Write(b, 0, b.Length);
         }
 
